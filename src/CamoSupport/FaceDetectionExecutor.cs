@@ -1,0 +1,42 @@
+using cnn;
+using System.Runtime.ExceptionServices;
+
+#pragma warning disable 1591
+namespace CamoSupport
+{
+    /// <summary>
+    /// The Face Detection Executor.
+    /// </summary>
+    public class FaceDetectionExecutor
+        : MLExecutor
+    {
+        private readonly FaceDetectionHandle _executor;
+
+        public void ConfigureFaceDetection()
+        {
+        }
+
+        /// <summary>
+        /// Performs application-defined tasks associated with freeing, releasing, or resetting unmanaged resources.
+        /// </summary>
+        [HandleProcessCorruptedStateExceptions]
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // The base disposes the context and device first. The finally block still disposes
+                // the executor handle if that throws.
+                try
+                {
+                    base.Dispose(disposing);
+                }
+                finally
+                {
+                    _executor.Dispose();
+                }
+            }
+            else
+                base.Dispose(false);
+        }
+    }
+}

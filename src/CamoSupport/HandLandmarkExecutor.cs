@@ -1,0 +1,42 @@
+using cnn;
+using System.Runtime.ExceptionServices;
+
+#pragma warning disable 1591
+namespace CamoSupport
+{
+    /// <summary>
+    /// The Hand Landmark Executor.
+    /// </summary>
+    public class HandLandmarkExecutor
+        : MLExecutor
+    {
+        private readonly HandLandmarkHandle _executor;
+
+        public void ConfigureHandLandmark()
+        {
+        }
+
+        /// <summary>
+        /// Performs application-defined tasks associated with freeing, releasing, or resetting unmanaged resources.
+        /// </summary>
+        [HandleProcessCorruptedStateExceptions]
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                // The base releases the context and device first. The finally block still disposes
+                // the executor handle on failure.
+                try
+                {
+                    base.Dispose(disposing);
+                }
+                finally
+                {
+                    _executor.Dispose();
+                }
+            }
+            else
+                base.Dispose(false);
+        }
+    }
+}
