@@ -13,6 +13,13 @@ namespace CamoSupport
     {
         private readonly BgSegmentationHandle _executor;
 
+        public unsafe BgSegmentationExecutor(VideoDevice device) : base(device)
+        {
+            _executor = new BgSegmentationHandle();
+            cnn.BgSegmentationExecutor* executor = (cnn.BgSegmentationExecutor*)NativeMethods.New((ulong)sizeof(cnn.BgSegmentationExecutor));
+            _executor.op_Assign(NativeMethods.BgSegmentationExecutor_init(executor, Device.Get(), DeviceContext.Get()));
+        }
+
         public void ConfigureBgSegmentation()
         {
         }

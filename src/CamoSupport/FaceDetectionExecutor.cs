@@ -12,6 +12,13 @@ namespace CamoSupport
     {
         private readonly FaceDetectionHandle _executor;
 
+        public unsafe FaceDetectionExecutor(VideoDevice device) : base(device)
+        {
+            _executor = new FaceDetectionHandle();
+            cnn.FaceDetectionExecutor* executor = (cnn.FaceDetectionExecutor*)NativeMethods.New((ulong)sizeof(cnn.FaceDetectionExecutor));
+            _executor.op_Assign(NativeMethods.FaceDetectionExecutor_init(executor, Device.Get(), DeviceContext.Get()));
+        }
+
         public void ConfigureFaceDetection()
         {
         }

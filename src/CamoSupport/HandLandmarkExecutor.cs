@@ -12,6 +12,13 @@ namespace CamoSupport
     {
         private readonly HandLandmarkHandle _executor;
 
+        public unsafe HandLandmarkExecutor(VideoDevice device) : base(device)
+        {
+            _executor = new HandLandmarkHandle();
+            cnn.HandLandmarkExecutor* executor = (cnn.HandLandmarkExecutor*)NativeMethods.New((ulong)sizeof(cnn.HandLandmarkExecutor));
+            _executor.op_Assign(NativeMethods.HandLandmarkExecutor_init(executor, Device.Get(), DeviceContext.Get()));
+        }
+
         public void ConfigureHandLandmark()
         {
         }

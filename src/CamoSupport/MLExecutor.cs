@@ -22,6 +22,23 @@ namespace CamoSupport
         /// </summary>
         protected readonly DeviceContextHandle DeviceContext;
 
+        /// <summary>
+        /// The video device's device and immediate context, as the interfaces the executors use.
+        /// </summary>
+        public unsafe MLExecutor(VideoDevice device)
+        {
+            Device = new DeviceHandle();
+            DeviceContext = new DeviceContextHandle();
+            ID3D11Device5* device5;
+            ID3D11DeviceContext4* context4;
+            if (device.Device->QueryInterface(typeof(ID3D11Device5).GUID, (void**)&device5) < 0)
+                throw new HardwareNotSupportedException("The device does not support ID3D11Device5.");
+            Device.op_Assign(device5);
+            if (device.DeviceContext->QueryInterface(typeof(ID3D11DeviceContext4).GUID, (void**)&context4) < 0)
+                throw new HardwareNotSupportedException("The device context does not support ID3D11DeviceContext4.");
+            DeviceContext.op_Assign(context4);
+        }
+
         public void ConfigureSession()
         {
         }

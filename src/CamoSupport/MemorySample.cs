@@ -20,6 +20,21 @@ namespace CamoSupport
         /// <remarks>Stored here so it lives as long as whoever needs it.</remarks>
         private readonly MediaBufferHandle Buffer;
 
+        /// <summary>A sample with one memory buffer of maxLength bytes.</summary>
+        public unsafe MemorySample(int maxLength)
+        {
+            MaxLength = maxLength;
+            Sample = new DecodedSampleHandle();
+            Buffer = new MediaBufferHandle();
+            IMFSample* sample;
+            IMFMediaBuffer* buffer;
+            Module1.check_mf_result(NativeMethods.MFCreateSample(&sample), "Could not create a sample.");
+            Sample.op_Assign(sample);
+            Module1.check_mf_result(NativeMethods.MFCreateMemoryBuffer((uint)maxLength, &buffer), "Could not create a memory buffer.");
+            Buffer.op_Assign(buffer);
+            Module1.check_mf_result(sample->AddBuffer(buffer), "Could not add the buffer to the sample.");
+        }
+
         public void FlushSample()
         {
         }

@@ -46,6 +46,7 @@ namespace CamoSupport
             this.UseAggressiveSuperResolutionFiltering = false;
             this.Destroyed = false;
             this.EffectStrength = 0.5f;
+            AllocateEffects();
         }
 
         /// <summary>
@@ -268,6 +269,65 @@ namespace CamoSupport
             GC.KeepAlive(this);
         }
 
+        /// <summary>
+        /// Wraps the frame's textures for the effects: the stream and working buffers on the first
+        /// call, and a texture again whenever its pointer differs from the one wrapped before.
+        /// </summary>
+        public unsafe void SetFrameTextures(VideoTexture input, VideoTexture output, VideoTexture mask)
+        {
+            lock (FrameProcessingLock)
+            {
+                if (Destroyed)
+                {
+                    return;
+                }
+                if (CUDAStream == null)
+                {
+                    CUDAStream = (CUstream_st**)NativeMethods.New((ulong)sizeof(CUstream_st*));
+                    Check(Module1.NvVFX_CudaStreamCreate(CUDAStream));
+                    HardwareInputBuffer = NewImage();
+                    InputBuffer = NewImage();
+                    OutputMaskBuffer = NewImage();
+                    OutputHardwareBuffer = NewImage();
+                }
+                if (input.GetTextureIntPtr() != PreviousFrameData)
+                {
+                    uint width = (uint)input.Resolution.Width, height = (uint)input.Resolution.Height;
+                    Check(Module1.NvCVImage_InitFromD3D11Texture(HardwareInputBuffer, input.Texture));
+                    Check(Module1.NvCVImage_Realloc(InputBuffer, width, height, Module1.NVCV_BGRA, Module1.NVCV_U8, Module1.NVCV_CHUNKY, Module1.NVCV_GPU, 1));
+                    Check(Module1.NvCVImage_Realloc(OutputMaskBuffer, width, height, Module1.NVCV_A, Module1.NVCV_U8, Module1.NVCV_CHUNKY, Module1.NVCV_GPU, 1));
+                    InputBufferInitialized = true;
+                    PreviousFrameData = input.GetTextureIntPtr();
+                }
+                if (output.GetTextureIntPtr() != PreviousOutputFrameData)
+                {
+                    Check(Module1.NvCVImage_InitFromD3D11Texture(OutputHardwareBuffer, output.Texture));
+                    OutputBufferInitialized = true;
+                    PreviousOutputFrameData = output.GetTextureIntPtr();
+                }
+                if (mask != null)
+                {
+                    if (HardwareOutputMaskBuffer == null)
+                    {
+                        HardwareOutputMaskBuffer = NewImage();
+                    }
+                    Check(Module1.NvCVImage_InitFromD3D11Texture(HardwareOutputMaskBuffer, mask.Texture));
+                }
+                Initialized = true;
+            }
+            GC.KeepAlive(this);
+        }
+
+        private static unsafe NvCVImage* NewImage()
+        {
+            return (NvCVImage*)NativeMethods.New(64UL);
+        }
+
+        private void Check(NvCV_Status status, [CallerLineNumber] int lineNumber = 0)
+        {
+            ErrorCheck(lineNumber, (int)status);
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AnyEffectsActive()
         {
@@ -355,6 +415,10 @@ namespace CamoSupport
         /// </summary>
         private unsafe void Destroy()
         {
+            if (Destroyed)
+            {
+                return;
+            }
             Destroyed = true;
             Monitor.Enter(FrameProcessingLock);
             if (InputBufferInitialized)
@@ -374,28 +438,28 @@ namespace CamoSupport
                 Module1.NvCVImage_Dealloc(hardwareOutputMaskBuffer);
                 // The 64 is the allocation size passed to the native delete for each NvCVImage
                 // that this class allocated.
-                Module1.delete(hardwareOutputMaskBuffer, 64UL);
+                NativeMethods.Delete(hardwareOutputMaskBuffer, 64UL);
             }
 
             NvCVImage* outputHardwareBuffer = OutputHardwareBuffer;
             if (outputHardwareBuffer != null)
             {
                 Module1.NvCVImage_Dealloc(outputHardwareBuffer);
-                Module1.delete(outputHardwareBuffer, 64UL);
+                NativeMethods.Delete(outputHardwareBuffer, 64UL);
             }
 
             NvCVImage* outputMaskBuffer = OutputMaskBuffer;
             if (outputMaskBuffer != null)
             {
                 Module1.NvCVImage_Dealloc(outputMaskBuffer);
-                Module1.delete(outputMaskBuffer, 64UL);
+                NativeMethods.Delete(outputMaskBuffer, 64UL);
             }
 
             NvCVImage* hardwareInputBuffer = HardwareInputBuffer;
             if (hardwareInputBuffer != null)
             {
                 Module1.NvCVImage_Dealloc(hardwareInputBuffer);
-                Module1.delete(hardwareInputBuffer, 64UL);
+                NativeMethods.Delete(hardwareInputBuffer, 64UL);
             }
 
             // The child effect objects are disposed last, after the buffers they worked on have

@@ -78,7 +78,7 @@ namespace CamoSupport
         {
             if (errorCode != 0)
             {
-                var errorMessage = new string(NvCVImage.NvCV_GetErrorStringFromCode(errorCode));
+                var errorMessage = new string(Module1.NvCV_GetErrorStringFromCode((NvCV_Status)errorCode));
                 ErrorDetectedEvent?.Invoke(errorMessage, lineNumber);
             }
         }
@@ -92,6 +92,10 @@ namespace CamoSupport
 
         private unsafe void Destroy()
         {
+            if (Destroyed)
+            {
+                return;
+            }
             Destroyed = true;
             // Lock order is GazeRedirectLock, then FaceDetectionLock. Any other code that takes
             // both must use the same order, or the two can deadlock.
@@ -103,19 +107,19 @@ namespace CamoSupport
             {
                 // Each effect is destroyed and then released while both locks are held, so no
                 // frame processing can be using it.
-                AREffectSettings.NvAR_Destroy(FaceDetection);
+                Module1.NvAR_Destroy(FaceDetection);
                 if (FaceDetection != null)
                 {
-                    AREffectSettings.NvAR_Release(FaceDetection);
+                    Module1.NvAR_Release(FaceDetection);
                 }
             }
 
             if (GazeRedirection != null)
             {
-                AREffectSettings.NvAR_Destroy(GazeRedirection);
+                Module1.NvAR_Destroy(GazeRedirection);
                 if (GazeRedirection != null)
                 {
-                    AREffectSettings.NvAR_Release(GazeRedirection);
+                    Module1.NvAR_Release(GazeRedirection);
                 }
             }
 
@@ -124,8 +128,8 @@ namespace CamoSupport
             {
                 // The stream is destroyed before the slot holding it is freed, because the slot is
                 // dereferenced to reach the stream.
-                NvCVImage.NvAR_CudaStreamDestroy(*ARCudaStream);
-                NativeHeap.Delete(ARCudaStream, 8);
+                Module1.NvAR_CudaStreamDestroy(*ARCudaStream);
+                NativeMethods.Delete(ARCudaStream, 8);
             }
 
             // Buffers
@@ -135,13 +139,109 @@ namespace CamoSupport
                 var stage = ARStageImage;
                 // Pixel storage is deallocated through the image before the image struct itself is
                 // deleted.
-                NvCVImage.NvCVImage_Dealloc(stage);
-                NativeHeap.Delete(stage, 64);
+                Module1.NvCVImage_Dealloc(stage);
+                NativeMethods.Delete(stage, 64);
             }
 
             System.Threading.Monitor.Exit(GazeRedirectLock);
             System.Threading.Monitor.Exit(FaceDetectionLock);
             GC.KeepAlive(this);
+        }
+
+        private void Check(NvCV_Status status, [System.Runtime.CompilerServices.CallerLineNumber] int lineNumber = 0)
+        {
+            ErrorCheck(lineNumber, (int)status);
+        }
+
+        /// <summary>
+        /// Creates and loads face detection, which gives the head position; it is loaded again when
+        /// the frame size changes.
+        /// </summary>
+        public unsafe void InitializeEffects(int width, int height)
+        {
+            lock (GazeRedirectLock)
+            {
+                lock (FaceDetectionLock)
+                {
+                    if (Destroyed)
+                    {
+                        return;
+                    }
+                    if (!Initialized)
+                    {
+                        ARCudaStream = (CUstream_st**)NativeMethods.New(8);
+                        Check(Module1.NvAR_CudaStreamCreate(ARCudaStream));
+                        FaceDetection = (AREffectSettings*)NativeMethods.New((ulong)sizeof(AREffectSettings));
+                        FaceDetection->Enabled = true;
+                        Initialized = true;
+                    }
+                    if (width != FrameWidth || height != FrameHeight)
+                    {
+                        FaceDetection->Ready = false;
+                        FrameWidth = width;
+                        FrameHeight = height;
+                    }
+                    if (Module1.dnn(FaceDetection))
+                    {
+                        if (FaceDetection->Handle == null)
+                        {
+                            Check(Module1.NvAR_Create(Module1.NvAR_Feature_FaceDetection, &FaceDetection->Handle));
+                        }
+                        if (FaceDetection->Handle != null)
+                        {
+                            Check(Module1.NvAR_SetCudaStream(FaceDetection->Handle, "NvAR_Parameter_Config_CUDAStream", *ARCudaStream));
+                            NvCV_Status status = Module1.NvAR_Load(FaceDetection->Handle);
+                            Check(status);
+                            FaceDetection->Ready = status == NvCV_Status.NVCV_SUCCESS;
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs face detection on the frame and sets the head box: its centre and size, or -1 and 0
+        /// when there is no face.
+        /// </summary>
+        public unsafe void ProcessFrame(NvCVImage* frame)
+        {
+            float x = -1f, y = -1f, width = 0, height = 0;
+            lock (FaceDetectionLock)
+            {
+                if (Destroyed || !Module1.dnh(FaceDetection) || !FaceDetection->Ready)
+                {
+                    return;
+                }
+                NvAR_Rect box;
+                NvAR_BBoxes boxes = new NvAR_BBoxes { boxes = &box, max_boxes = 1 };
+                Check(Module1.NvAR_SetObject(FaceDetection->Handle, Module1.NvAR_Parameter_Input_Image, frame, (ulong)sizeof(NvCVImage)));
+                Check(Module1.NvAR_SetObject(FaceDetection->Handle, Module1.NvAR_Parameter_Output_BoundingBoxes, &boxes, (ulong)sizeof(NvAR_BBoxes)));
+                Check(Module1.NvAR_Run(FaceDetection->Handle));
+                if (boxes.num_boxes > 0)
+                {
+                    x = box.x + box.width / 2;
+                    y = box.y + box.height / 2;
+                    width = box.width;
+                    height = box.height;
+                }
+            }
+            lock (GazeRedirectLock)
+            {
+                HeadXCenter = x;
+                HeadYCenter = y;
+                HeadWidth = width;
+                HeadHeight = height;
+            }
+        }
+
+        public unsafe bool AnyEffectsActive()
+        {
+            return Module1.dnh(FaceDetection) || Module1.dnh(GazeRedirection);
+        }
+
+        public unsafe bool AnyEffectsActiveButNotReady()
+        {
+            return Module1.dnn(FaceDetection) || Module1.dnn(GazeRedirection);
         }
 
         public void Dispose()

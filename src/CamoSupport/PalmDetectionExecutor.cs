@@ -12,6 +12,13 @@ namespace CamoSupport
     {
         private readonly PalmDetectionHandle _executor;
 
+        public unsafe PalmDetectionExecutor(VideoDevice device) : base(device)
+        {
+            _executor = new PalmDetectionHandle();
+            cnn.PalmDetectionExecutor* executor = (cnn.PalmDetectionExecutor*)NativeMethods.New((ulong)sizeof(cnn.PalmDetectionExecutor));
+            _executor.op_Assign(NativeMethods.PalmDetectionExecutor_init(executor, Device.Get(), DeviceContext.Get()));
+        }
+
         public void ConfigurePalmDetection()
         {
         }

@@ -171,6 +171,21 @@ namespace CamoSupport
 {
     public class VideoDecoder : IDisposable
     {
+        /// <summary>The H.264 decoder transform, working on the device's Media Foundation manager.</summary>
+        public unsafe VideoDecoder(VideoDevice device)
+        {
+            Decoder = new ComObjectWrapper();
+            DeviceManager = new DeviceManagerHandle();
+            OutputSample = new DecodedSampleHandle();
+            IMFTransform* decoder;
+            Module1.check_mf_result(NativeMethods.CoCreateInstance(Module1.CLSID_MSH264DecoderMFT, null, 1, typeof(IMFTransform).GUID, (void**)&decoder), "Could not create the H.264 decoder.");
+            Decoder.op_Assign(decoder);
+            IMFDXGIDeviceManager* manager = device.MFDeviceManager;
+            manager->AddRef();
+            DeviceManager.op_Assign(manager);
+            Module1.check_mf_result(decoder->ProcessMessage(2, (nuint)manager), "Could not give the decoder the device."); // MFT_MESSAGE_SET_D3D_MANAGER
+        }
+
         public int OutputWidth
         {
             get
