@@ -109,7 +109,6 @@ public unsafe struct MFT_OUTPUT_DATA_BUFFER { public uint dwStreamID; public IMF
 /// <summary>A Media Foundation transform: the video processor, or a decoder that is only configured here.</summary>
 internal unsafe class StubTransform : IDisposable
 {
-    public Guid Clsid;
     public IMFMediaType* InputType, OutputType;
     public IMFSample* Input;
     public RECT? Source;
@@ -426,7 +425,7 @@ internal static unsafe partial class NativeMethods
     public static int CoCreateInstance(in Guid clsid, void* outer, uint context, in Guid riid, void** ppv)
     {
         if (clsid == Module1.CLSID_VideoProcessorMFT || clsid == Module1.CLSID_MSH264DecoderMFT)
-            *ppv = ComObject.New<IMFTransform>(new StubTransform { Clsid = clsid });
+            *ppv = ComObject.New<IMFTransform>(new StubTransform());
         else if (clsid == CLSID_MMDeviceEnumerator)
             *ppv = ComObject.New<IMMDeviceEnumerator>(new object());
         else { *ppv = null; return unchecked((int)0x80040154); } // REGDB_E_CLASSNOTREG

@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 public enum NvCV_Status
 {
     NVCV_SUCCESS = 0,
-    NVCV_ERR_GENERAL = -1,
     NVCV_ERR_EFFECT = -4,
     NVCV_ERR_SELECTOR = -5,
     NVCV_ERR_PARAMETER = -7,
@@ -87,14 +86,14 @@ internal static unsafe partial class Module1
         return NvCV_Status.NVCV_SUCCESS;
     }
 
-    public static NvCV_Status NvCVImage_MapResource(NvCVImage* image, CUstream_st* stream) => image->Pixels == null ? NvCV_Status.NVCV_ERR_PARAMETER : NvCV_Status.NVCV_SUCCESS;
+    public static NvCV_Status NvCVImage_MapResource(NvCVImage* image, CUstream_st* stream) => image == null || image->Pixels == null ? NvCV_Status.NVCV_ERR_PARAMETER : NvCV_Status.NVCV_SUCCESS;
 
     public static NvCV_Status NvCVImage_UnmapResource(NvCVImage* image, CUstream_st* stream) => NvCV_Status.NVCV_SUCCESS;
 
     /// <summary>Copies pixels; a one-channel source fills each colour channel of a BGRA destination.</summary>
     public static NvCV_Status NvCVImage_Transfer(NvCVImage* src, NvCVImage* dst, float scale, CUstream_st* stream, NvCVImage* tmp)
     {
-        if (src->Pixels == null || dst->Pixels == null) return NvCV_Status.NVCV_ERR_PARAMETER;
+        if (src == null || dst == null || src->Pixels == null || dst->Pixels == null) return NvCV_Status.NVCV_ERR_PARAMETER;
         if (src->Width != dst->Width || src->Height != dst->Height) return NvCV_Status.NVCV_ERR_MISMATCH;
         if (src == dst) return NvCV_Status.NVCV_SUCCESS;
         for (int y = 0; y < src->Height; y++)

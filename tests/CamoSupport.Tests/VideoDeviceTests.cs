@@ -10,7 +10,7 @@ namespace CamoSupport.Tests
         [Fact]
         public void NullLuidOpensTheWarpAdapter()
         {
-            using VideoDevice device = new VideoDevice(null);
+            VideoDevice device = new VideoDevice(null);
             Assert.True(device.IsWARP);
             Assert.Null(device.Luid);
             Assert.Equal("Microsoft Basic Render Driver", device.Description);
@@ -18,6 +18,9 @@ namespace CamoSupport.Tests
             Assert.True(device.SupportsYUY2Output);
             Assert.NotEqual(IntPtr.Zero, device.DeviceHandle);
             Assert.NotEqual(IntPtr.Zero, device.DeviceContextHandle);
+            device.Dispose();
+            device.Dispose();
+            Assert.Equal(IntPtr.Zero, device.DeviceHandle);
         }
 
         [Fact]
