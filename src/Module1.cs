@@ -36,7 +36,7 @@ internal static unsafe partial class Module1
     {
         if (effect->Handle != null)
         {
-            NvAR_Destroy(effect->Handle);
+            NativeMethods.NvAR_Destroy(effect->Handle);
             effect->Handle = null;
         }
         effect->Ready = false;

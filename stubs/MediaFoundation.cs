@@ -124,7 +124,7 @@ internal unsafe class StubTransform : IDisposable
 
     public static (uint Width, uint Height) Size(IMFMediaType* type)
     {
-        ulong size = (ulong)type->Com.Get<StubAttributes>()[Module1.MF_MT_FRAME_SIZE];
+        ulong size = (ulong)type->Com.Get<StubAttributes>()[NativeMethods.MF_MT_FRAME_SIZE];
         return ((uint)(size >> 32), (uint)size);
     }
 
@@ -288,7 +288,7 @@ public unsafe struct IMFSourceReader
     }
     public int SetCurrentMediaType(uint stream, uint* reserved, IMFMediaType* type)
     {
-        if (type->Com.Get<StubAttributes>().TryGetValue(Module1.MF_MT_FRAME_SIZE, out object size))
+        if (type->Com.Get<StubAttributes>().TryGetValue(NativeMethods.MF_MT_FRAME_SIZE, out object size))
             Com.Get<StubReader>().Size = ((uint)((ulong)size >> 32), (uint)(ulong)size);
         return 0;
     }
@@ -310,7 +310,7 @@ public unsafe struct IMFActivate
     public int GetAllocatedString(in Guid key, char** value, uint* length)
     {
         StubCamera c = Com.Get<StubCamera>();
-        string s = key == Module1.MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME ? c.Name : c.Path;
+        string s = key == NativeMethods.MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME ? c.Name : c.Path;
         *value = (char*)Marshal.StringToCoTaskMemUni(s);
         if (length != null) *length = (uint)s.Length;
         return 0;
@@ -366,6 +366,11 @@ public unsafe struct IMFSinkWriter { public ComObject Com; public uint Release()
 
 internal static unsafe partial class Module1
 {
+    public static int MFStartup(uint version, uint flags) => StubCamera.StartupResult;
+}
+
+internal static unsafe partial class NativeMethods
+{
     public static readonly Guid MF_MT_MAJOR_TYPE = new Guid("48eba18e-f8c9-4687-bf11-0a74c9f96a8f"), MF_MT_SUBTYPE = new Guid("f7e34c9a-42e8-4714-b74b-cb29d72c35e5"),
         MF_MT_FRAME_SIZE = new Guid("1652c33d-d6b2-4012-b834-72030849a37d"), MFMediaType_Video = new Guid("73646976-0000-0010-8000-00aa00389b71"),
         MFVideoFormat_RGB32 = new Guid("00000016-0000-0010-8000-00aa00389b71"), MFVideoFormat_NV12 = new Guid("3231564e-0000-0010-8000-00aa00389b71"),
@@ -375,11 +380,6 @@ internal static unsafe partial class Module1
         MF_SOURCE_READER_D3D_MANAGER = new Guid("ec822da2-e1e9-4b29-a0d8-563c719f5269"), MF_SOURCE_READER_ENABLE_ADVANCED_VIDEO_PROCESSING = new Guid("0f81da2c-b537-4672-a8b2-a681b17307a3"),
         CLSID_VideoProcessorMFT = new Guid("88753b26-5b24-49bd-b2e7-0c445c78c982"), CLSID_MSH264DecoderMFT = new Guid("62ce7e72-4c71-4d20-b15d-452831a87d9d");
 
-    public static int MFStartup(uint version, uint flags) => StubCamera.StartupResult;
-}
-
-internal static unsafe partial class NativeMethods
-{
     public static int MFShutdown() => 0;
 
     public static int MFCreateDXGIDeviceManager(uint* token, IMFDXGIDeviceManager** manager)
@@ -424,7 +424,7 @@ internal static unsafe partial class NativeMethods
 
     public static int CoCreateInstance(in Guid clsid, void* outer, uint context, in Guid riid, void** ppv)
     {
-        if (clsid == Module1.CLSID_VideoProcessorMFT || clsid == Module1.CLSID_MSH264DecoderMFT)
+        if (clsid == NativeMethods.CLSID_VideoProcessorMFT || clsid == NativeMethods.CLSID_MSH264DecoderMFT)
             *ppv = ComObject.New<IMFTransform>(new StubTransform());
         else if (clsid == CLSID_MMDeviceEnumerator)
             *ppv = ComObject.New<IMMDeviceEnumerator>(new object());
@@ -461,7 +461,7 @@ internal static unsafe partial class NativeMethods
         if (!StubCamera.VideoFiles.TryGetValue(url, out var size) || !File.Exists(url)) return unchecked((int)0x80070002); // file not found
         StubReader r = Reader(attributes);
         r.File = File.OpenRead(url);
-        r.NativeTypes.Add((IntPtr)VideoType(Module1.MFVideoFormat_RGB32, size.Width, size.Height));
+        r.NativeTypes.Add((IntPtr)VideoType(NativeMethods.MFVideoFormat_RGB32, size.Width, size.Height));
         *reader = ComObject.New<IMFSourceReader>(r);
         return 0;
     }
@@ -469,8 +469,8 @@ internal static unsafe partial class NativeMethods
     private static StubReader Reader(IMFAttributes* attributes)
     {
         StubAttributes a = attributes->Com.Get<StubAttributes>();
-        StubReader r = new StubReader { Callback = (IMFSourceReaderCallback*)(IntPtr)a[Module1.MF_SOURCE_READER_ASYNC_CALLBACK] };
-        if (a.TryGetValue(Module1.MF_SOURCE_READER_D3D_MANAGER, out object manager))
+        StubReader r = new StubReader { Callback = (IMFSourceReaderCallback*)(IntPtr)a[NativeMethods.MF_SOURCE_READER_ASYNC_CALLBACK] };
+        if (a.TryGetValue(NativeMethods.MF_SOURCE_READER_D3D_MANAGER, out object manager))
             r.Device = ((IMFDXGIDeviceManager*)(IntPtr)manager)->Com.Get<StubDeviceManager>().Device;
         return r;
     }
@@ -480,9 +480,9 @@ internal static unsafe partial class NativeMethods
         IMFMediaType* type;
         MFCreateMediaType(&type);
         StubAttributes a = type->Com.Get<StubAttributes>();
-        a[Module1.MF_MT_MAJOR_TYPE] = Module1.MFMediaType_Video;
-        a[Module1.MF_MT_SUBTYPE] = subtype;
-        a[Module1.MF_MT_FRAME_SIZE] = (ulong)width << 32 | height;
+        a[NativeMethods.MF_MT_MAJOR_TYPE] = NativeMethods.MFMediaType_Video;
+        a[NativeMethods.MF_MT_SUBTYPE] = subtype;
+        a[NativeMethods.MF_MT_FRAME_SIZE] = (ulong)width << 32 | height;
         return type;
     }
 

@@ -41,13 +41,6 @@ internal class StubFeature
 
 internal static unsafe partial class Module1
 {
-    public const int NVCV_A = 2, NVCV_BGRA = 7, NVCV_U8 = 1, NVCV_CHUNKY = 0, NVCV_GPU = 1;
-    public const string NVVFX_FX_GREEN_SCREEN = "GreenScreen", NVVFX_FX_ARTIFACT_REDUCTION = "ArtifactReduction";
-    public const string NVVFX_INPUT_IMAGE = "SrcImage0", NVVFX_OUTPUT_IMAGE = "DstImage0", NVVFX_MODE = "Mode", NVVFX_STRENGTH = "Strength",
-        NVVFX_CUDA_STREAM = "CudaStream", NVVFX_MAX_INPUT_WIDTH = "MaxInputWidth", NVVFX_MAX_INPUT_HEIGHT = "MaxInputHeight";
-    public const string NvAR_Feature_FaceDetection = "FaceDetection", NvAR_Parameter_Input_Image = "NvAR_Parameter_Input_Image",
-        NvAR_Parameter_Output_BoundingBoxes = "NvAR_Parameter_Output_BoundingBoxes";
-
     private static readonly Dictionary<NvCV_Status, IntPtr> ErrorStrings = new Dictionary<NvCV_Status, IntPtr>();
 
     public static sbyte* NvCV_GetErrorStringFromCode(NvCV_Status code)
@@ -60,17 +53,6 @@ internal static unsafe partial class Module1
         }
     }
 
-    public static NvCV_Status NvCVImage_Realloc(NvCVImage* image, uint width, uint height, int format, int componentType, int layout, int memSpace, int alignment)
-    {
-        if (width == 0 || height == 0) return NvCV_Status.NVCV_ERR_PARAMETER;
-        NvCVImage_Dealloc(image);
-        byte pixelBytes = (byte)(format == NVCV_A ? 1 : 4);
-        void* pixels = NativeMemory.AllocZeroed(width * height * pixelBytes);
-        *image = new NvCVImage { Width = width, Height = height, Pitch = (int)width * pixelBytes, PixelFormat = format, ComponentType = componentType,
-            PixelBytes = pixelBytes, ComponentBytes = 1, NumComponents = pixelBytes, GpuMem = (byte)memSpace, Pixels = pixels, DeletePtr = pixels, BufferBytes = width * height * pixelBytes };
-        return NvCV_Status.NVCV_SUCCESS;
-    }
-
     public static void NvCVImage_Dealloc(NvCVImage* image)
     {
         NativeMemory.Free(image->DeletePtr);
@@ -78,14 +60,6 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>Wraps a texture's memory without owning it.</summary>
-    public static NvCV_Status NvCVImage_InitFromD3D11Texture(NvCVImage* image, ID3D11Texture2D* texture)
-    {
-        StubTexture t = texture->Com.Get<StubTexture>();
-        *image = new NvCVImage { Width = t.Width, Height = t.Height, Pitch = (int)t.Pitch, PixelFormat = NVCV_BGRA, ComponentType = NVCV_U8,
-            PixelBytes = 4, ComponentBytes = 1, NumComponents = 4, GpuMem = NVCV_GPU, Pixels = t.Data };
-        return NvCV_Status.NVCV_SUCCESS;
-    }
-
     public static NvCV_Status NvCVImage_MapResource(NvCVImage* image, CUstream_st* stream) => image == null || image->Pixels == null ? NvCV_Status.NVCV_ERR_PARAMETER : NvCV_Status.NVCV_SUCCESS;
 
     public static NvCV_Status NvCVImage_UnmapResource(NvCVImage* image, CUstream_st* stream) => NvCV_Status.NVCV_SUCCESS;
@@ -107,6 +81,43 @@ internal static unsafe partial class Module1
         return NvCV_Status.NVCV_SUCCESS;
     }
 
+    public static NvCV_Status NvVFX_CudaStreamDestroy(CUstream_st* stream)
+    {
+        NativeMemory.Free(stream);
+        return NvCV_Status.NVCV_SUCCESS;
+    }
+
+    public static NvCV_Status NvAR_CudaStreamDestroy(CUstream_st* stream) => NvVFX_CudaStreamDestroy(stream);
+}
+
+/// <summary>The SDK calls and names that the library's own code adds.</summary>
+internal static unsafe partial class NativeMethods
+{
+    public const int NVCV_A = 2, NVCV_BGRA = 7, NVCV_U8 = 1, NVCV_CHUNKY = 0, NVCV_GPU = 1;
+    public const string NVVFX_FX_GREEN_SCREEN = "GreenScreen", NVVFX_FX_ARTIFACT_REDUCTION = "ArtifactReduction";
+    public const string NVVFX_INPUT_IMAGE = "SrcImage0", NVVFX_OUTPUT_IMAGE = "DstImage0", NVVFX_MODE = "Mode", NVVFX_STRENGTH = "Strength",
+        NVVFX_CUDA_STREAM = "CudaStream", NVVFX_MAX_INPUT_WIDTH = "MaxInputWidth", NVVFX_MAX_INPUT_HEIGHT = "MaxInputHeight";
+    public const string NvAR_Feature_FaceDetection = "FaceDetection", NvAR_Parameter_Input_Image = "NvAR_Parameter_Input_Image",
+        NvAR_Parameter_Output_BoundingBoxes = "NvAR_Parameter_Output_BoundingBoxes";
+    public static NvCV_Status NvCVImage_Realloc(NvCVImage* image, uint width, uint height, int format, int componentType, int layout, int memSpace, int alignment)
+    {
+        if (width == 0 || height == 0) return NvCV_Status.NVCV_ERR_PARAMETER;
+        Module1.NvCVImage_Dealloc(image);
+        byte pixelBytes = (byte)(format == NVCV_A ? 1 : 4);
+        void* pixels = NativeMemory.AllocZeroed(width * height * pixelBytes);
+        *image = new NvCVImage { Width = width, Height = height, Pitch = (int)width * pixelBytes, PixelFormat = format, ComponentType = componentType,
+            PixelBytes = pixelBytes, ComponentBytes = 1, NumComponents = pixelBytes, GpuMem = (byte)memSpace, Pixels = pixels, DeletePtr = pixels, BufferBytes = width * height * pixelBytes };
+        return NvCV_Status.NVCV_SUCCESS;
+    }
+
+    public static NvCV_Status NvCVImage_InitFromD3D11Texture(NvCVImage* image, ID3D11Texture2D* texture)
+    {
+        StubTexture t = texture->Com.Get<StubTexture>();
+        *image = new NvCVImage { Width = t.Width, Height = t.Height, Pitch = (int)t.Pitch, PixelFormat = NVCV_BGRA, ComponentType = NVCV_U8,
+            PixelBytes = 4, ComponentBytes = 1, NumComponents = 4, GpuMem = NVCV_GPU, Pixels = t.Data };
+        return NvCV_Status.NVCV_SUCCESS;
+    }
+
     private static long Streams;
 
     public static NvCV_Status NvVFX_CudaStreamCreate(CUstream_st** stream)
@@ -116,15 +127,7 @@ internal static unsafe partial class Module1
         return NvCV_Status.NVCV_SUCCESS;
     }
 
-    public static NvCV_Status NvVFX_CudaStreamDestroy(CUstream_st* stream)
-    {
-        NativeMemory.Free(stream);
-        return NvCV_Status.NVCV_SUCCESS;
-    }
-
     public static NvCV_Status NvAR_CudaStreamCreate(CUstream_st** stream) => NvVFX_CudaStreamCreate(stream);
-
-    public static NvCV_Status NvAR_CudaStreamDestroy(CUstream_st* stream) => NvVFX_CudaStreamDestroy(stream);
 
     public static NvCV_Status NvVFX_CreateEffect(string selector, NvVFX_Object** effect)
     {
@@ -164,7 +167,7 @@ internal static unsafe partial class Module1
         StubFeature f = effect->Com.Get<StubFeature>();
         NvCVImage* src = f.Ptr<NvCVImage>(NVVFX_INPUT_IMAGE), dst = f.Ptr<NvCVImage>(NVVFX_OUTPUT_IMAGE);
         if (!f.Loaded || src == null || dst == null || dst->Pixels == null) return NvCV_Status.NVCV_ERR_EFFECT;
-        if (f.Selector == NVVFX_FX_ARTIFACT_REDUCTION) return NvCVImage_Transfer(src, dst, 1f, null, null);
+        if (f.Selector == NVVFX_FX_ARTIFACT_REDUCTION) return Module1.NvCVImage_Transfer(src, dst, 1f, null, null);
         new Span<byte>(dst->Pixels, dst->Pitch * (int)dst->Height).Fill(255);
         return NvCV_Status.NVCV_SUCCESS;
     }

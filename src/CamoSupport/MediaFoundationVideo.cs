@@ -38,7 +38,7 @@ namespace CamoSupport
             _HardwareEnabled = device != null;
 
             IMFTransform* processor;
-            Module1.check_mf_result(NativeMethods.CoCreateInstance(Module1.CLSID_VideoProcessorMFT, null, 1, typeof(IMFTransform).GUID, (void**)&processor), "Could not create the video processor.");
+            Module1.check_mf_result(NativeMethods.CoCreateInstance(NativeMethods.CLSID_VideoProcessorMFT, null, 1, typeof(IMFTransform).GUID, (void**)&processor), "Could not create the video processor.");
             Processor = processor;
             try
             {
@@ -67,9 +67,9 @@ namespace CamoSupport
         {
             IMFMediaType* type;
             Module1.check_mf_result(NativeMethods.MFCreateMediaType(&type), "Could not create a media type.");
-            type->SetGUID(Module1.MF_MT_MAJOR_TYPE, Module1.MFMediaType_Video);
-            type->SetGUID(Module1.MF_MT_SUBTYPE, Module1.MFVideoFormat_RGB32);
-            type->SetUINT64(Module1.MF_MT_FRAME_SIZE, (ulong)width << 32 | (uint)height);
+            type->SetGUID(NativeMethods.MF_MT_MAJOR_TYPE, NativeMethods.MFMediaType_Video);
+            type->SetGUID(NativeMethods.MF_MT_SUBTYPE, NativeMethods.MFVideoFormat_RGB32);
+            type->SetUINT64(NativeMethods.MF_MT_FRAME_SIZE, (ulong)width << 32 | (uint)height);
             return type;
         }
 

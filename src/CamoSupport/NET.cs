@@ -284,7 +284,7 @@ namespace CamoSupport
                 if (CUDAStream == null)
                 {
                     CUDAStream = (CUstream_st**)NativeMethods.New((ulong)sizeof(CUstream_st*));
-                    Check(Module1.NvVFX_CudaStreamCreate(CUDAStream));
+                    Check(NativeMethods.NvVFX_CudaStreamCreate(CUDAStream));
                     HardwareInputBuffer = NewImage();
                     InputBuffer = NewImage();
                     OutputMaskBuffer = NewImage();
@@ -293,15 +293,15 @@ namespace CamoSupport
                 if (input.GetTextureIntPtr() != PreviousFrameData)
                 {
                     uint width = (uint)input.Resolution.Width, height = (uint)input.Resolution.Height;
-                    Check(Module1.NvCVImage_InitFromD3D11Texture(HardwareInputBuffer, input.Texture));
-                    Check(Module1.NvCVImage_Realloc(InputBuffer, width, height, Module1.NVCV_BGRA, Module1.NVCV_U8, Module1.NVCV_CHUNKY, Module1.NVCV_GPU, 1));
-                    Check(Module1.NvCVImage_Realloc(OutputMaskBuffer, width, height, Module1.NVCV_A, Module1.NVCV_U8, Module1.NVCV_CHUNKY, Module1.NVCV_GPU, 1));
+                    Check(NativeMethods.NvCVImage_InitFromD3D11Texture(HardwareInputBuffer, input.Texture));
+                    Check(NativeMethods.NvCVImage_Realloc(InputBuffer, width, height, NativeMethods.NVCV_BGRA, NativeMethods.NVCV_U8, NativeMethods.NVCV_CHUNKY, NativeMethods.NVCV_GPU, 1));
+                    Check(NativeMethods.NvCVImage_Realloc(OutputMaskBuffer, width, height, NativeMethods.NVCV_A, NativeMethods.NVCV_U8, NativeMethods.NVCV_CHUNKY, NativeMethods.NVCV_GPU, 1));
                     InputBufferInitialized = true;
                     PreviousFrameData = input.GetTextureIntPtr();
                 }
                 if (output.GetTextureIntPtr() != PreviousOutputFrameData)
                 {
-                    Check(Module1.NvCVImage_InitFromD3D11Texture(OutputHardwareBuffer, output.Texture));
+                    Check(NativeMethods.NvCVImage_InitFromD3D11Texture(OutputHardwareBuffer, output.Texture));
                     OutputBufferInitialized = true;
                     PreviousOutputFrameData = output.GetTextureIntPtr();
                 }
@@ -311,7 +311,7 @@ namespace CamoSupport
                     {
                         HardwareOutputMaskBuffer = NewImage();
                     }
-                    Check(Module1.NvCVImage_InitFromD3D11Texture(HardwareOutputMaskBuffer, mask.Texture));
+                    Check(NativeMethods.NvCVImage_InitFromD3D11Texture(HardwareOutputMaskBuffer, mask.Texture));
                 }
                 Initialized = true;
             }

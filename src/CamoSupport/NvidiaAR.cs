@@ -170,7 +170,7 @@ namespace CamoSupport
                     if (!Initialized)
                     {
                         ARCudaStream = (CUstream_st**)NativeMethods.New(8);
-                        Check(Module1.NvAR_CudaStreamCreate(ARCudaStream));
+                        Check(NativeMethods.NvAR_CudaStreamCreate(ARCudaStream));
                         FaceDetection = (AREffectSettings*)NativeMethods.New((ulong)sizeof(AREffectSettings));
                         FaceDetection->Enabled = true;
                         Initialized = true;
@@ -185,12 +185,12 @@ namespace CamoSupport
                     {
                         if (FaceDetection->Handle == null)
                         {
-                            Check(Module1.NvAR_Create(Module1.NvAR_Feature_FaceDetection, &FaceDetection->Handle));
+                            Check(NativeMethods.NvAR_Create(NativeMethods.NvAR_Feature_FaceDetection, &FaceDetection->Handle));
                         }
                         if (FaceDetection->Handle != null)
                         {
-                            Check(Module1.NvAR_SetCudaStream(FaceDetection->Handle, "NvAR_Parameter_Config_CUDAStream", *ARCudaStream));
-                            NvCV_Status status = Module1.NvAR_Load(FaceDetection->Handle);
+                            Check(NativeMethods.NvAR_SetCudaStream(FaceDetection->Handle, "NvAR_Parameter_Config_CUDAStream", *ARCudaStream));
+                            NvCV_Status status = NativeMethods.NvAR_Load(FaceDetection->Handle);
                             Check(status);
                             FaceDetection->Ready = status == NvCV_Status.NVCV_SUCCESS;
                         }
@@ -214,9 +214,9 @@ namespace CamoSupport
                 }
                 NvAR_Rect box;
                 NvAR_BBoxes boxes = new NvAR_BBoxes { boxes = &box, max_boxes = 1 };
-                Check(Module1.NvAR_SetObject(FaceDetection->Handle, Module1.NvAR_Parameter_Input_Image, frame, (ulong)sizeof(NvCVImage)));
-                Check(Module1.NvAR_SetObject(FaceDetection->Handle, Module1.NvAR_Parameter_Output_BoundingBoxes, &boxes, (ulong)sizeof(NvAR_BBoxes)));
-                Check(Module1.NvAR_Run(FaceDetection->Handle));
+                Check(NativeMethods.NvAR_SetObject(FaceDetection->Handle, NativeMethods.NvAR_Parameter_Input_Image, frame, (ulong)sizeof(NvCVImage)));
+                Check(NativeMethods.NvAR_SetObject(FaceDetection->Handle, NativeMethods.NvAR_Parameter_Output_BoundingBoxes, &boxes, (ulong)sizeof(NvAR_BBoxes)));
+                Check(NativeMethods.NvAR_Run(FaceDetection->Handle));
                 if (boxes.num_boxes > 0)
                 {
                     x = box.x + box.width / 2;

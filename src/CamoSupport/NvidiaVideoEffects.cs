@@ -28,7 +28,7 @@ namespace CamoSupport
             if (!Initialized)
             {
                 VideoEffectsCudaStream = (CUstream_st**)NativeMethods.New((ulong)sizeof(CUstream_st*));
-                Check(Module1.NvVFX_CudaStreamCreate(VideoEffectsCudaStream));
+                Check(NativeMethods.NvVFX_CudaStreamCreate(VideoEffectsCudaStream));
                 StageImg = (NvCVImage*)NativeMethods.New((ulong)sizeof(NvCVImage));
                 MaskStageImg = (NvCVImage*)NativeMethods.New((ulong)sizeof(NvCVImage));
                 Initialized = true;
@@ -43,11 +43,11 @@ namespace CamoSupport
             }
             lock (BackgroundSegmentationFrameLock)
             {
-                LoadEffect(MaskEffect, Module1.NVVFX_FX_GREEN_SCREEN);
+                LoadEffect(MaskEffect, NativeMethods.NVVFX_FX_GREEN_SCREEN);
             }
             lock (DenoisingFrameLock)
             {
-                LoadEffect(ArtifactReductionEffect, Module1.NVVFX_FX_ARTIFACT_REDUCTION);
+                LoadEffect(ArtifactReductionEffect, NativeMethods.NVVFX_FX_ARTIFACT_REDUCTION);
             }
             GC.KeepAlive(this);
         }
@@ -57,18 +57,18 @@ namespace CamoSupport
             if (!Module1.dnn(effect))
                 return;
             if (effect->Handle == null)
-                Check(Module1.NvVFX_CreateEffect(selector, &effect->Handle));
+                Check(NativeMethods.NvVFX_CreateEffect(selector, &effect->Handle));
             NvVFX_Object* handle = effect->Handle;
             if (handle == null)
                 return;
-            Check(Module1.NvVFX_SetCudaStream(handle, Module1.NVVFX_CUDA_STREAM, *VideoEffectsCudaStream));
-            Check(Module1.NvVFX_SetU32(handle, Module1.NVVFX_MAX_INPUT_WIDTH, (uint)SetWidth));
-            Check(Module1.NvVFX_SetU32(handle, Module1.NVVFX_MAX_INPUT_HEIGHT, (uint)SetHeight));
+            Check(NativeMethods.NvVFX_SetCudaStream(handle, NativeMethods.NVVFX_CUDA_STREAM, *VideoEffectsCudaStream));
+            Check(NativeMethods.NvVFX_SetU32(handle, NativeMethods.NVVFX_MAX_INPUT_WIDTH, (uint)SetWidth));
+            Check(NativeMethods.NvVFX_SetU32(handle, NativeMethods.NVVFX_MAX_INPUT_HEIGHT, (uint)SetHeight));
             if (effect == ArtifactReductionEffect)
-                Check(Module1.NvVFX_SetF32(handle, Module1.NVVFX_STRENGTH, EffectStrength));
+                Check(NativeMethods.NvVFX_SetF32(handle, NativeMethods.NVVFX_STRENGTH, EffectStrength));
             else
-                Check(Module1.NvVFX_SetU32(handle, Module1.NVVFX_MODE, UseHighQualitySegmentation ? 0u : 1u));
-            NvCV_Status status = Module1.NvVFX_Load(handle);
+                Check(NativeMethods.NvVFX_SetU32(handle, NativeMethods.NVVFX_MODE, UseHighQualitySegmentation ? 0u : 1u));
+            NvCV_Status status = NativeMethods.NvVFX_Load(handle);
             Check(status);
             effect->Ready = status == NvCV_Status.NVCV_SUCCESS;
         }
@@ -86,9 +86,9 @@ namespace CamoSupport
             {
                 if (Runs(ArtifactReductionEffect))
                 {
-                    Check(Module1.NvVFX_SetImage(ArtifactReductionEffect->Handle, Module1.NVVFX_INPUT_IMAGE, src));
-                    Check(Module1.NvVFX_SetImage(ArtifactReductionEffect->Handle, Module1.NVVFX_OUTPUT_IMAGE, dst));
-                    Check(Module1.NvVFX_Run(ArtifactReductionEffect->Handle, 0));
+                    Check(NativeMethods.NvVFX_SetImage(ArtifactReductionEffect->Handle, NativeMethods.NVVFX_INPUT_IMAGE, src));
+                    Check(NativeMethods.NvVFX_SetImage(ArtifactReductionEffect->Handle, NativeMethods.NVVFX_OUTPUT_IMAGE, dst));
+                    Check(NativeMethods.NvVFX_Run(ArtifactReductionEffect->Handle, 0));
                 }
                 else
                 {
@@ -99,9 +99,9 @@ namespace CamoSupport
             {
                 if (mask != null && Runs(MaskEffect))
                 {
-                    Check(Module1.NvVFX_SetImage(MaskEffect->Handle, Module1.NVVFX_INPUT_IMAGE, dst));
-                    Check(Module1.NvVFX_SetImage(MaskEffect->Handle, Module1.NVVFX_OUTPUT_IMAGE, mask));
-                    Check(Module1.NvVFX_Run(MaskEffect->Handle, 0));
+                    Check(NativeMethods.NvVFX_SetImage(MaskEffect->Handle, NativeMethods.NVVFX_INPUT_IMAGE, dst));
+                    Check(NativeMethods.NvVFX_SetImage(MaskEffect->Handle, NativeMethods.NVVFX_OUTPUT_IMAGE, mask));
+                    Check(NativeMethods.NvVFX_Run(MaskEffect->Handle, 0));
                 }
             }
             GC.KeepAlive(this);
@@ -146,7 +146,7 @@ namespace CamoSupport
             if (effect == null)
                 return;
             if (effect->Handle != null)
-                Module1.NvVFX_DestroyEffect(effect->Handle);
+                NativeMethods.NvVFX_DestroyEffect(effect->Handle);
             NativeMethods.Delete(effect, (ulong)sizeof(VideoEffectSettings));
         }
 

@@ -178,7 +178,7 @@ namespace CamoSupport
             DeviceManager = new DeviceManagerHandle();
             OutputSample = new DecodedSampleHandle();
             IMFTransform* decoder;
-            Module1.check_mf_result(NativeMethods.CoCreateInstance(Module1.CLSID_MSH264DecoderMFT, null, 1, typeof(IMFTransform).GUID, (void**)&decoder), "Could not create the H.264 decoder.");
+            Module1.check_mf_result(NativeMethods.CoCreateInstance(NativeMethods.CLSID_MSH264DecoderMFT, null, 1, typeof(IMFTransform).GUID, (void**)&decoder), "Could not create the H.264 decoder.");
             Decoder.op_Assign(decoder);
             IMFDXGIDeviceManager* manager = device.MFDeviceManager;
             manager->AddRef();

@@ -101,7 +101,7 @@ namespace CamoSupport.Tests
         {
             using NvidiaAR ar = new NvidiaAR();
             NvCVImage image = default;
-            Module1.NvCVImage_Realloc(&image, 4, 4, Module1.NVCV_BGRA, Module1.NVCV_U8, 0, 0, 1);
+            NativeMethods.NvCVImage_Realloc(&image, 4, 4, NativeMethods.NVCV_BGRA, NativeMethods.NVCV_U8, 0, 0, 1);
             ar.InitializeEffects(4, 4);
             ar.ProcessFrame(&image);
             Assert.Equal((-1f, -1f, 0f, 0f), (ar.HeadXCenter, ar.HeadYCenter, ar.HeadWidth, ar.HeadHeight));

@@ -26,7 +26,7 @@ namespace CamoSupport.UVC
             uint count = 0;
             try
             {
-                attributes->SetGUID(Module1.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE, Module1.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_GUID);
+                attributes->SetGUID(NativeMethods.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE, NativeMethods.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_GUID);
                 Module1.check_mf_result(NativeMethods.MFEnumDeviceSources(attributes, &sources, &count), "Could not list the cameras.");
             }
             finally
@@ -36,8 +36,8 @@ namespace CamoSupport.UVC
             List<UVCDeviceEntry> devices = new List<UVCDeviceEntry>();
             for (uint i = 0; i < count; i++)
             {
-                string name = GetString(sources[i], Module1.MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME);
-                string path = GetString(sources[i], Module1.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK);
+                string name = GetString(sources[i], NativeMethods.MF_DEVSOURCE_ATTRIBUTE_FRIENDLY_NAME);
+                string path = GetString(sources[i], NativeMethods.MF_DEVSOURCE_ATTRIBUTE_SOURCE_TYPE_VIDCAP_SYMBOLIC_LINK);
                 devices.Add(new UVCDeviceEntry(sources[i], name, path));
             }
             NativeMethods.CoTaskMemFree(sources);
@@ -168,13 +168,13 @@ namespace CamoSupport.UVC
             Module1.check_mf_result(NativeMethods.MFCreateAttributes(&attributes, 3), "Could not create attributes.");
             try
             {
-                attributes->SetUnknown(Module1.MF_SOURCE_READER_ASYNC_CALLBACK, Callback);
-                attributes->SetUINT32(Module1.MF_SOURCE_READER_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
+                attributes->SetUnknown(NativeMethods.MF_SOURCE_READER_ASYNC_CALLBACK, Callback);
+                attributes->SetUINT32(NativeMethods.MF_SOURCE_READER_ENABLE_ADVANCED_VIDEO_PROCESSING, 1);
                 if (device != null)
                 {
                     DeviceManager = device.MFDeviceManager;
                     DeviceManager->AddRef();
-                    attributes->SetUnknown(Module1.MF_SOURCE_READER_D3D_MANAGER, DeviceManager);
+                    attributes->SetUnknown(NativeMethods.MF_SOURCE_READER_D3D_MANAGER, DeviceManager);
                 }
                 IMFSourceReader* reader;
                 if (OverrideVideo != null)
@@ -209,8 +209,8 @@ namespace CamoSupport.UVC
             {
                 Guid subtype;
                 ulong size = 0;
-                bool readable = type->GetGUID(Module1.MF_MT_SUBTYPE, &subtype) >= 0 && type->GetUINT64(Module1.MF_MT_FRAME_SIZE, &size) >= 0
-                    && (subtype == Module1.MFVideoFormat_NV12 || subtype == Module1.MFVideoFormat_YUY2 || subtype == Module1.MFVideoFormat_RGB32);
+                bool readable = type->GetGUID(NativeMethods.MF_MT_SUBTYPE, &subtype) >= 0 && type->GetUINT64(NativeMethods.MF_MT_FRAME_SIZE, &size) >= 0
+                    && (subtype == NativeMethods.MFVideoFormat_NV12 || subtype == NativeMethods.MFVideoFormat_YUY2 || subtype == NativeMethods.MFVideoFormat_RGB32);
                 if (readable)
                 {
                     int hr = SourceReader->SetCurrentMediaType(FirstVideoStream, null, type);
