@@ -19,8 +19,6 @@ public unsafe struct ComObject
         return (T*)p;
     }
 
-    public static TState Of<TState>(void* p) => (TState)GCHandle.FromIntPtr(((ComObject*)p)->State).Target;
-
     public TState Get<TState>() => (TState)GCHandle.FromIntPtr(State).Target;
 
     public uint AddRef() => (uint)Interlocked.Increment(ref Refs);

@@ -82,11 +82,11 @@ public unsafe struct IDXGISwapChain1 { public ComObject Com; public uint Release
 /// <summary>A texture's memory: pitch x height bytes.</summary>
 public unsafe class StubTexture : IDisposable
 {
-    public uint Width, Height, Format, Pitch;
+    public uint Width, Height, Pitch;
     public byte* Data;
     public StubTexture(uint width, uint height, uint format)
     {
-        Width = width; Height = height; Format = format;
+        Width = width; Height = height;
         Pitch = format == 107 ? (width + 1) / 2 * 4 : width * 4; // YUY2: 4 bytes for two pixels
         Data = (byte*)NativeMemory.AllocZeroed(Pitch * height);
     }

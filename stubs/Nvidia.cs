@@ -118,12 +118,9 @@ internal static unsafe partial class NativeMethods
         return NvCV_Status.NVCV_SUCCESS;
     }
 
-    private static long Streams;
-
     public static NvCV_Status NvVFX_CudaStreamCreate(CUstream_st** stream)
     {
-        *stream = (CUstream_st*)NativeMemory.Alloc((nuint)sizeof(CUstream_st));
-        (*stream)->Id = System.Threading.Interlocked.Increment(ref Streams);
+        *stream = (CUstream_st*)NativeMemory.AllocZeroed((nuint)sizeof(CUstream_st));
         return NvCV_Status.NVCV_SUCCESS;
     }
 
