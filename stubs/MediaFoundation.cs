@@ -187,11 +187,17 @@ public unsafe struct IMFVideoProcessorControl
 {
     public ComObject Com;
     public uint Release() => Com.Release();
+    public int QueryInterface(in Guid riid, void** ppv) => Com.QueryInterface(riid, ppv);
     public int SetSourceRectangle(RECT* rect) { Com.Get<StubTransform>().Source = *rect; return 0; }
-    /// <summary>The stand-in takes the rotation in degrees clockwise: 0, 90, 180 or 270.</summary>
-    public int SetRotation(int degrees) { Com.Get<StubTransform>().Rotation = degrees; return 0; }
     /// <summary>0 none, 1 horizontal, 2 vertical, 3 both.</summary>
     public int SetMirror(int mirror) { Com.Get<StubTransform>().Mirror = mirror; return 0; }
+}
+public unsafe struct IMFVideoProcessorControl2
+{
+    public ComObject Com;
+    public uint Release() => Com.Release();
+    /// <summary>The rotation in degrees clockwise: 0, 90, 180 or 270.</summary>
+    public int SetRotationOverride(uint degrees) { Com.Get<StubTransform>().Rotation = (int)degrees; return 0; }
 }
 public unsafe struct NativeMediaObject { public ComObject Com; }
 

@@ -138,7 +138,11 @@ namespace CamoSupport
             }
             if (rotation != Rotation)
             {
-                Module1.check_mf_result(ProcessorControl->SetRotation(rotation), "Could not set the rotation.");
+                IMFVideoProcessorControl2* control2;
+                Module1.check_mf_result(ProcessorControl->QueryInterface(typeof(IMFVideoProcessorControl2).GUID, (void**)&control2), "The video processor cannot rotate.");
+                int hr = control2->SetRotationOverride((uint)rotation);
+                control2->Release();
+                Module1.check_mf_result(hr, "Could not set the rotation.");
                 Rotation = rotation;
             }
             if (mirror != Mirror)
