@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 public class StubVirtualCamera
 {
@@ -48,6 +49,8 @@ public class StubVirtualMicrophone
 {
     public static bool Installed = true, RefusePackages;
     public static uint SampleRate = 48000;
+    /// <summary>Milliseconds the pin holds its event after it takes a package.</summary>
+    public static int HoldMs;
     public static readonly List<byte[]> Packages = new List<byte[]>();
 }
 
@@ -63,9 +66,9 @@ public unsafe struct KsDriver
     }
 }
 
-internal class StubPin { public IntPtr Event; }
+internal class StubPin : IDisposable { public IntPtr Event; public void Dispose() { lock (this) Event = IntPtr.Zero; } }
 
-/// <summary>The pin that takes audio packages; it takes each at once and signals its event again.</summary>
+/// <summary>The pin that takes audio packages; it takes each at once and signals its event again after HoldMs.</summary>
 public unsafe struct KsServicePin
 {
     public ComObject Com;
@@ -86,7 +89,8 @@ public unsafe struct KsServicePin
     {
         if (StubVirtualMicrophone.RefusePackages || length == 0 || length % 2 != 0) return unchecked((int)0x8007001F);
         lock (StubVirtualMicrophone.Packages) StubVirtualMicrophone.Packages.Add(new ReadOnlySpan<byte>(data, (int)length).ToArray());
-        NativeMethods.SetEvent((void*)Com.Get<StubPin>().Event);
+        StubPin pin = Com.Get<StubPin>();
+        Task.Delay(StubVirtualMicrophone.HoldMs).ContinueWith(_ => { lock (pin) NativeMethods.SetEvent((void*)pin.Event); });
         return 0;
     }
 }

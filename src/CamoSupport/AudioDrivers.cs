@@ -101,6 +101,9 @@ namespace CamoSupport
             _running = true;
         }
 
+        /// <summary>Milliseconds of audio in one package.</summary>
+        internal int BufferDuration => _bufferDuration;
+
         /// <summary>Sends one package: the data, padded with silence to the package size.</summary>
         public unsafe void Write(IntPtr data, int length)
         {
@@ -220,12 +223,13 @@ namespace CamoSupport
 
     /// <summary>
     /// Captures the microphone on its own thread and, while recording with the driver installed,
-    /// sends each packet to the virtual microphone DelayMs after it was captured.
+    /// sends each packet to the virtual microphone DelayMs after it was captured. A packet that
+    /// goes out more than one package late adds its lateness to DelayMs.
     /// </summary>
     internal sealed unsafe class AudioRepeaterWorker
     {
         public readonly int SampleRate;
-        public readonly int DelayMs;
+        public int DelayMs;
         public readonly AutoResetEvent ErrorEvent = new AutoResetEvent(false);
         public readonly AutoResetEvent DelayChangedEvent = new AutoResetEvent(false);
         public AudioException Error;
@@ -298,19 +302,25 @@ namespace CamoSupport
                 if (!_recording)
                     _pending.Clear();
                 while (_pending.Count > 0 && _pending.Peek().Due <= _clock.ElapsedMilliseconds)
-                    Send(_pending.Dequeue().Data);
+                    Send(_pending.Dequeue());
                 Thread.Sleep(2);
             }
         }
 
-        private void Send(byte[] packet)
+        private void Send((long Due, byte[] Data) packet)
         {
             try
             {
                 _sink.WaitForWriteTime();
-                fixed (byte* data = packet)
+                fixed (byte* data = packet.Data)
                 {
-                    _sink.Write((IntPtr)data, packet.Length);
+                    _sink.Write((IntPtr)data, packet.Data.Length);
+                }
+                long late = _clock.ElapsedMilliseconds - packet.Due;
+                if (late > _sink.BufferDuration)
+                {
+                    DelayMs += (int)late;
+                    DelayChangedEvent.Set();
                 }
             }
             catch (AudioException e)

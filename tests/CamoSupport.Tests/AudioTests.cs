@@ -112,6 +112,21 @@ namespace CamoSupport.Tests
         }
 
         [Fact]
+        public void RepeaterDelayGrowsWhenTheVirtualMicrophoneFallsBehind()
+        {
+            StubMicrophone.Registry.Add(new StubMicrophone { Id = "mic", SampleRate = 48000 });
+            using AudioRepeater repeater = new AudioRepeater("mic", 10, true);
+            int delay = 0;
+            repeater.OnDynamicDelayChanged += ms => delay = ms;
+            repeater.Start();
+            repeater.SetRecording(true);
+            StubVirtualMicrophone.HoldMs = 100;
+            StubMicrophone.Registry[0].Capture(new byte[] { 1, 2 });
+            StubMicrophone.Registry[0].Capture(new byte[] { 3, 4 });
+            Assert.True(Eventually(() => delay > 10));
+        }
+
+        [Fact]
         public void RepeaterOnAnUnknownMicrophoneCantStart()
         {
             using AudioRepeater repeater = new AudioRepeater("no such mic", 0, true);

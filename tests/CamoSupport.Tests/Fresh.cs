@@ -30,6 +30,7 @@ namespace CamoSupport.Tests
             StubVirtualCamera.Frames.Clear();
             StubVirtualMicrophone.Installed = true;
             StubVirtualMicrophone.RefusePackages = false;
+            StubVirtualMicrophone.HoldMs = 0;
             StubVirtualMicrophone.Packages.Clear();
             StubMicrophone.Registry.Clear();
         }
