@@ -32,15 +32,15 @@ namespace CamoSupport
         {
             if (disposing)
             {
-                // The device and context are disposed first. The finally block disposes the
-                // executor handle even if that throws.
+                // The executor handle is disposed first, while the device and context it uses are
+                // still held. The finally block disposes them even if that throws.
                 try
                 {
-                    base.Dispose(disposing);
+                    _executor.Dispose();
                 }
                 finally
                 {
-                    _executor.Dispose();
+                    base.Dispose(disposing);
                 }
             }
             else

@@ -31,15 +31,15 @@ namespace CamoSupport
         {
             if (disposing)
             {
-                // The base releases the context and device first. The finally block still disposes
-                // the executor handle on failure.
+                // The executor handle goes first, while the context and device it uses are still
+                // held. The finally block still has the base release them on failure.
                 try
                 {
-                    base.Dispose(disposing);
+                    _executor.Dispose();
                 }
                 finally
                 {
-                    _executor.Dispose();
+                    base.Dispose(disposing);
                 }
             }
             else

@@ -31,15 +31,15 @@ namespace CamoSupport
         {
             if (disposing)
             {
-                // The context and device go first. The finally block ensures the executor handle
-                // is disposed even when the base throws.
+                // The executor handle goes first, while the context and device it uses are still
+                // held. The finally block ensures they are disposed even when it throws.
                 try
                 {
-                    base.Dispose(disposing);
+                    _executor.Dispose();
                 }
                 finally
                 {
-                    _executor.Dispose();
+                    base.Dispose(disposing);
                 }
             }
             else

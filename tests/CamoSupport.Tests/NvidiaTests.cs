@@ -109,6 +109,7 @@ namespace CamoSupport.Tests
             ar.ProcessFrame(&image);
             Assert.Equal((1.5f, 2.5f, 1f, 1f), (ar.HeadXCenter, ar.HeadYCenter, ar.HeadWidth, ar.HeadHeight));
             Module1.NvCVImage_Dealloc(&image);
+            ar.Dispose();
         }
     }
 }
