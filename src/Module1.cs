@@ -13,13 +13,13 @@ internal static unsafe partial class Module1
     }
 
     /// <summary>The effect is enabled.</summary>
-    public static bool dnh(VideoEffectSettings* effect) => effect != null && effect->Enabled;
+    public static bool IsEnabled(VideoEffectSettings* effect) => effect != null && effect->Enabled;
 
     /// <summary>The effect is enabled but not loaded at the current size.</summary>
-    public static bool dnn(VideoEffectSettings* effect) => effect != null && effect->Enabled && !effect->Ready;
+    public static bool IsEnabledButNotReady(VideoEffectSettings* effect) => effect != null && effect->Enabled && !effect->Ready;
 
     /// <summary>The effect is no longer ready, so the next initialisation loads it again.</summary>
-    public static void dnk(VideoEffectSettings* effect)
+    public static void MarkNotReady(VideoEffectSettings* effect)
     {
         if (effect != null)
         {
@@ -27,9 +27,9 @@ internal static unsafe partial class Module1
         }
     }
 
-    public static bool dnh(AREffectSettings* effect) => effect != null && effect->Enabled;
+    public static bool IsEnabled(AREffectSettings* effect) => effect != null && effect->Enabled;
 
-    public static bool dnn(AREffectSettings* effect) => effect != null && effect->Enabled && !effect->Ready;
+    public static bool IsEnabledButNotReady(AREffectSettings* effect) => effect != null && effect->Enabled && !effect->Ready;
 
     /// <summary>Destroys the SDK feature that the record holds.</summary>
     public static void NvAR_Destroy(AREffectSettings* effect)

@@ -63,7 +63,7 @@ namespace CamoSupport
             }
             else
             {
-                result = (Module1.dnn(this.MaskEffect) || Module1.dnn(this.ArtifactReductionEffect));
+                result = (Module1.IsEnabledButNotReady(this.MaskEffect) || Module1.IsEnabledButNotReady(this.ArtifactReductionEffect));
             }
             // Keeps this object reachable until the native calls return, so the finalizer cannot
             // free the effect settings while they are in use.
@@ -81,7 +81,7 @@ namespace CamoSupport
             // Monitor.Exit is not in a finally block, so an exception from the native call leaves
             // this lock held.
             Monitor.Enter(this.BackgroundSegmentationFrameLock);
-            Module1.dnk(this.MaskEffect);
+            Module1.MarkNotReady(this.MaskEffect);
             Monitor.Exit(this.BackgroundSegmentationFrameLock);
             GC.KeepAlive(this);
         }
@@ -255,7 +255,7 @@ namespace CamoSupport
 
             // The mask is copied back only when the mask effect is enabled; otherwise the hardware
             // mask buffer keeps its old contents.
-            bool maskEnabled = Module1.dnh(VideoEffects.MaskEffect);
+            bool maskEnabled = Module1.IsEnabled(VideoEffects.MaskEffect);
             if (maskEnabled)
             {
                 ErrorCheck(194, (int)Module1.NvCVImage_MapResource(HardwareOutputMaskBuffer, *CUDAStream));

@@ -181,7 +181,7 @@ namespace CamoSupport
                         FrameWidth = width;
                         FrameHeight = height;
                     }
-                    if (Module1.dnn(FaceDetection))
+                    if (Module1.IsEnabledButNotReady(FaceDetection))
                     {
                         if (FaceDetection->Handle == null)
                         {
@@ -208,7 +208,7 @@ namespace CamoSupport
             float x = -1f, y = -1f, width = 0, height = 0;
             lock (FaceDetectionLock)
             {
-                if (Destroyed || !Module1.dnh(FaceDetection) || !FaceDetection->Ready)
+                if (Destroyed || !Module1.IsEnabled(FaceDetection) || !FaceDetection->Ready)
                 {
                     return;
                 }
@@ -236,12 +236,12 @@ namespace CamoSupport
 
         public unsafe bool AnyEffectsActive()
         {
-            return Module1.dnh(FaceDetection) || Module1.dnh(GazeRedirection);
+            return Module1.IsEnabled(FaceDetection) || Module1.IsEnabled(GazeRedirection);
         }
 
         public unsafe bool AnyEffectsActiveButNotReady()
         {
-            return Module1.dnn(FaceDetection) || Module1.dnn(GazeRedirection);
+            return Module1.IsEnabledButNotReady(FaceDetection) || Module1.IsEnabledButNotReady(GazeRedirection);
         }
 
         public void Dispose()

@@ -35,8 +35,8 @@ namespace CamoSupport
             }
             if (!ResolutionSet || width != SetWidth || height != SetHeight)
             {
-                Module1.dnk(MaskEffect);
-                Module1.dnk(ArtifactReductionEffect);
+                Module1.MarkNotReady(MaskEffect);
+                Module1.MarkNotReady(ArtifactReductionEffect);
                 SetWidth = width;
                 SetHeight = height;
                 ResolutionSet = true;
@@ -54,7 +54,7 @@ namespace CamoSupport
 
         private unsafe void LoadEffect(VideoEffectSettings* effect, string selector)
         {
-            if (!Module1.dnn(effect))
+            if (!Module1.IsEnabledButNotReady(effect))
                 return;
             if (effect->Handle == null)
                 Check(NativeMethods.NvVFX_CreateEffect(selector, &effect->Handle));
@@ -73,7 +73,7 @@ namespace CamoSupport
             effect->Ready = status == NvCV_Status.NVCV_SUCCESS;
         }
 
-        private static unsafe bool Runs(VideoEffectSettings* effect) => Module1.dnh(effect) && effect->Ready;
+        private static unsafe bool Runs(VideoEffectSettings* effect) => Module1.IsEnabled(effect) && effect->Ready;
 
         /// <summary>
         /// Artifact reduction (or a plain copy) from src to dst, then the segmentation mask of dst,
@@ -110,7 +110,7 @@ namespace CamoSupport
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool AnyEffectEnabled()
         {
-            return Module1.dnh(MaskEffect) || Module1.dnh(ArtifactReductionEffect);
+            return Module1.IsEnabled(MaskEffect) || Module1.IsEnabled(ArtifactReductionEffect);
         }
 
         /// <summary>Effects, their records, the stage images and the stream, once.</summary>
