@@ -149,8 +149,6 @@ public unsafe struct ID3D11DeviceContext4 { public ComObject Com; public uint Re
 public unsafe struct ID3D11Texture2D { public ComObject Com; public uint Release() => Com.Release(); public uint AddRef() => Com.AddRef(); }
 
 public unsafe struct ID3D12Device { public ComObject Com; public uint Release() => Com.Release(); }
-/// <summary>The D3D12 device seen through its method table: the same object.</summary>
-public unsafe struct D3D12DeviceMembers { public ComObject Com; }
 
 public unsafe struct ID2D1Device2
 {

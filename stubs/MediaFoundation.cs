@@ -199,7 +199,6 @@ public unsafe struct IMFVideoProcessorControl2
     /// <summary>The rotation in degrees clockwise: 0, 90, 180 or 270.</summary>
     public int SetRotationOverride(uint degrees) { Com.Get<StubTransform>().Rotation = (int)degrees; return 0; }
 }
-public unsafe struct NativeMediaObject { public ComObject Com; }
 
 /// <summary>Shares a device with Media Foundation: holds the device it was reset to.</summary>
 internal unsafe class StubDeviceManager : IDisposable

@@ -9,13 +9,9 @@ internal partial class D3D12DeviceHandle : IDisposable
         return Ptr;
     }
 
-    /// <summary>
-    /// Exposes the device pointer reinterpreted as the member layout, for calls through its method
-    /// table.
-    /// </summary>
-    public unsafe D3D12DeviceMembers* op_MemberSelection()
+    public unsafe ID3D12Device* op_MemberSelection()
     {
-        return (D3D12DeviceMembers*)Ptr;
+        return Ptr;
     }
 
     ~D3D12DeviceHandle()

@@ -127,9 +127,9 @@ internal partial class ComObjectWrapper : IDisposable
     }
 
     [SpecialName]
-    public unsafe NativeMediaObject* op_MemberSelection()
+    public unsafe IMFTransform* op_MemberSelection()
     {
-        return (NativeMediaObject*)Ptr;
+        return Ptr;
     }
 
     /// <summary>
