@@ -105,13 +105,13 @@ namespace CamoSupport
         }
 
         [SpecialName]
-        protected void raise_ErrorDetectedEvent(string value0, int value1)
+        protected void raise_ErrorDetectedEvent(string message, int lineNumber)
         {
             VideoErrorDetected videoErrorDetected = ErrorDetectedHandler;
             bool flag = videoErrorDetected != null;
             if (flag)
             {
-                videoErrorDetected(value0, value1);
+                videoErrorDetected(message, lineNumber);
             }
         }
 
@@ -121,13 +121,13 @@ namespace CamoSupport
         }
 
         /// <summary>
-        /// A_0 is true for an explicit Dispose and false from the finalizer; both paths end in
+        /// Disposing is true for an explicit Dispose and false from the finalizer; both paths end in
         /// Destroy.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            bool flag = A_0;
+            bool flag = disposing;
             if (flag)
             {
                 this.Destroy();
@@ -383,12 +383,12 @@ namespace CamoSupport
         }
 
         [SpecialName]
-        protected void raise_ErrorDetectedEvent(string value0, int value1)
+        protected void raise_ErrorDetectedEvent(string message, int lineNumber)
         {
             ErrorDetected errorDetected = ErrorDetectedHandler;
             if (errorDetected != null)
             {
-                errorDetected(value0, value1);
+                errorDetected(message, lineNumber);
             }
         }
 
@@ -484,9 +484,9 @@ namespace CamoSupport
         /// Both branches call Destroy, so finalization also frees native memory here.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }
@@ -569,9 +569,9 @@ namespace CamoSupport
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            bool flag = A_0;
+            bool flag = disposing;
             if (flag)
             {
                 this.Destroy();

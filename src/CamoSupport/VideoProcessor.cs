@@ -75,9 +75,9 @@ namespace CamoSupport
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }
@@ -145,9 +145,9 @@ internal partial class ComObjectWrapper : IDisposable
     }
 
     [HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose(bool A_0)
+    protected virtual void Dispose(bool disposing)
     {
-        if (A_0)
+        if (disposing)
         {
             Release();
         }
@@ -220,9 +220,9 @@ namespace CamoSupport
         /// even if an earlier Dispose throws. Nothing is released on the finalizer path.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            bool flag = A_0;
+            bool flag = disposing;
             if (flag)
             {
                 try
@@ -271,9 +271,9 @@ namespace CamoSupport
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            bool flag = A_0;
+            bool flag = disposing;
             if (flag)
             {
                 Destroy();
@@ -350,9 +350,9 @@ namespace CamoSupport
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }

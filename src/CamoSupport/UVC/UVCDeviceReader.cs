@@ -40,9 +40,9 @@ namespace CamoSupport.UVC
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }
@@ -113,9 +113,9 @@ namespace CamoSupport.UVC
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }
@@ -167,9 +167,9 @@ namespace CamoSupport.UVC
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }
@@ -263,9 +263,9 @@ namespace CamoSupport
     public partial class MFMonitor : IDisposable
     {
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose(bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 Destroy();
             }
