@@ -113,8 +113,7 @@ namespace CamoSupport
                 }
                 // Reads the first int of the native struct as the sample rate. This depends on
                 // that field staying first in its layout.
-                var sampleRate = *(int*) Impl;
-                return sampleRate;
+                return *(int*) Impl;
             }
         }
     }

@@ -201,9 +201,7 @@ namespace CamoSupport
         {
             get
             {
-                IntPtr h = new IntPtr((void *)_Device.op_Implicit());
-
-                return h;
+                return new IntPtr(_Device.op_Implicit());
             }
         }
 
@@ -211,9 +209,7 @@ namespace CamoSupport
         {
             get
             {
-                IntPtr h = new IntPtr((void *)_DeviceContext.op_Implicit());
-
-                return h;
+                return new IntPtr(_DeviceContext.op_Implicit());
             }
         }
 

@@ -16,14 +16,12 @@ namespace CamoSupport
         /// </summary>
         public unsafe void ErrorCheck(int lineNumber, int errorCode)
         {
-            bool flag = errorCode != 0;
-            if (flag)
+            if (errorCode != 0)
             {
                 // Copy the delegate first so a handler removed on another thread between the null
                 // test and the call cannot cause a null invocation.
                 VideoErrorDetected videoErrorDetected = ErrorDetectedHandler;
-                bool flag2 = videoErrorDetected != null;
-                if (flag2)
+                if (videoErrorDetected != null)
                 {
                     // The status text is copied into a managed string before it is passed on, so
                     // handlers do not hold the native pointer.
@@ -55,9 +53,8 @@ namespace CamoSupport
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool AnyEffectActiveButNotReady()
         {
-            bool flag = !this.Initialized;
             bool result;
-            if (flag)
+            if (!this.Initialized)
             {
                 return false;
             }
@@ -108,8 +105,7 @@ namespace CamoSupport
         protected void raise_ErrorDetectedEvent(string message, int lineNumber)
         {
             VideoErrorDetected videoErrorDetected = ErrorDetectedHandler;
-            bool flag = videoErrorDetected != null;
-            if (flag)
+            if (videoErrorDetected != null)
             {
                 videoErrorDetected(message, lineNumber);
             }
@@ -127,8 +123,7 @@ namespace CamoSupport
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing)
         {
-            bool flag = disposing;
-            if (flag)
+            if (disposing)
             {
                 this.Destroy();
             }
@@ -225,8 +220,7 @@ namespace CamoSupport
 
             // Destroy sets this flag before it takes the lock, so a frame waiting on the lock sees
             // it and returns without touching freed buffers.
-            bool destroyed = Destroyed;
-            if (destroyed)
+            if (Destroyed)
             {
                 Monitor.Exit(FrameProcessingLock);
                 GC.KeepAlive(this);
@@ -244,9 +238,7 @@ namespace CamoSupport
             AREffects.ProcessFrame(InputBuffer);
             // The same buffer is passed as source and destination, so the video effects write
             // their result in place over the AR output.
-            NvidiaVideoEffects videoEffects = VideoEffects;
-            NvCVImage* inputBuffer = InputBuffer;
-            videoEffects.ProcessFrame(inputBuffer, inputBuffer, OutputMaskBuffer);
+            VideoEffects.ProcessFrame(InputBuffer, InputBuffer, OutputMaskBuffer);
 
             // Write output frame to hardware buffer
             ErrorCheck(187, (int)Module1.NvCVImage_MapResource(OutputHardwareBuffer, *CUDAStream));
@@ -255,8 +247,7 @@ namespace CamoSupport
 
             // The mask is copied back only when the mask effect is enabled; otherwise the hardware
             // mask buffer keeps its old contents.
-            bool maskEnabled = Module1.IsEnabled(VideoEffects.MaskEffect);
-            if (maskEnabled)
+            if (Module1.IsEnabled(VideoEffects.MaskEffect))
             {
                 ErrorCheck(194, (int)Module1.NvCVImage_MapResource(HardwareOutputMaskBuffer, *CUDAStream));
                 ErrorCheck(195, (int)Module1.NvCVImage_Transfer(OutputMaskBuffer, HardwareOutputMaskBuffer, 1f, *CUDAStream, MaskStageImg));
@@ -331,9 +322,8 @@ namespace CamoSupport
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AnyEffectsActive()
         {
-            bool flag = !Initialized;
             bool result;
-            if (flag)
+            if (!Initialized)
             {
                 return false;
             }
@@ -352,9 +342,8 @@ namespace CamoSupport
         [return: MarshalAs(UnmanagedType.U1)]
         public bool EffectInitializationRequired(int width, int height)
         {
-            bool flag = Initialized && !Destroyed;
             bool result;
-            if (flag)
+            if (Initialized && !Destroyed)
             {
                 result = (width != FrameWidth || height != FrameHeight || VideoEffects.AnyEffectActiveButNotReady() || AREffects.AnyEffectsActiveButNotReady());
                 GC.KeepAlive(this);
@@ -426,54 +415,47 @@ namespace CamoSupport
                 Module1.NvCVImage_Dealloc(InputBuffer);
             }
 
-            CUstream_st** cudaStream = CUDAStream;
-            if (cudaStream != null)
+            if (CUDAStream != null)
             {
-                Module1.NvVFX_CudaStreamDestroy(*cudaStream);
+                Module1.NvVFX_CudaStreamDestroy(*CUDAStream);
             }
 
-            NvCVImage* hardwareOutputMaskBuffer = HardwareOutputMaskBuffer;
-            if (hardwareOutputMaskBuffer != null)
+            if (HardwareOutputMaskBuffer != null)
             {
-                Module1.NvCVImage_Dealloc(hardwareOutputMaskBuffer);
+                Module1.NvCVImage_Dealloc(HardwareOutputMaskBuffer);
                 // The 64 is the allocation size passed to the native delete for each NvCVImage
                 // that this class allocated.
-                NativeMethods.Delete(hardwareOutputMaskBuffer, 64UL);
+                NativeMethods.Delete(HardwareOutputMaskBuffer, 64UL);
             }
 
-            NvCVImage* outputHardwareBuffer = OutputHardwareBuffer;
-            if (outputHardwareBuffer != null)
+            if (OutputHardwareBuffer != null)
             {
-                Module1.NvCVImage_Dealloc(outputHardwareBuffer);
-                NativeMethods.Delete(outputHardwareBuffer, 64UL);
+                Module1.NvCVImage_Dealloc(OutputHardwareBuffer);
+                NativeMethods.Delete(OutputHardwareBuffer, 64UL);
             }
 
-            NvCVImage* outputMaskBuffer = OutputMaskBuffer;
-            if (outputMaskBuffer != null)
+            if (OutputMaskBuffer != null)
             {
-                Module1.NvCVImage_Dealloc(outputMaskBuffer);
-                NativeMethods.Delete(outputMaskBuffer, 64UL);
+                Module1.NvCVImage_Dealloc(OutputMaskBuffer);
+                NativeMethods.Delete(OutputMaskBuffer, 64UL);
             }
 
-            NvCVImage* hardwareInputBuffer = HardwareInputBuffer;
-            if (hardwareInputBuffer != null)
+            if (HardwareInputBuffer != null)
             {
-                Module1.NvCVImage_Dealloc(hardwareInputBuffer);
-                NativeMethods.Delete(hardwareInputBuffer, 64UL);
+                Module1.NvCVImage_Dealloc(HardwareInputBuffer);
+                NativeMethods.Delete(HardwareInputBuffer, 64UL);
             }
 
             // The child effect objects are disposed last, after the buffers they worked on have
             // been freed.
-            NvidiaVideoEffects videoEffects = VideoEffects;
-            if (videoEffects != null)
+            if (VideoEffects != null)
             {
-                ((IDisposable)videoEffects).Dispose();
+                VideoEffects.Dispose();
             }
 
-            NvidiaAR arEffects = AREffects;
-            if (arEffects != null)
+            if (AREffects != null)
             {
-                ((IDisposable)arEffects).Dispose();
+                AREffects.Dispose();
             }
 
             Monitor.Exit(FrameProcessingLock);
@@ -571,8 +553,7 @@ namespace CamoSupport
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            bool flag = disposing;
-            if (flag)
+            if (disposing)
             {
                 this.Destroy();
             }

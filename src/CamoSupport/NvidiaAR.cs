@@ -136,11 +136,10 @@ namespace CamoSupport
 
             if (ARStageImage != null)
             {
-                var stage = ARStageImage;
                 // Pixel storage is deallocated through the image before the image struct itself is
                 // deleted.
-                Module1.NvCVImage_Dealloc(stage);
-                NativeMethods.Delete(stage, 64);
+                Module1.NvCVImage_Dealloc(ARStageImage);
+                NativeMethods.Delete(ARStageImage, 64);
             }
 
             System.Threading.Monitor.Exit(GazeRedirectLock);

@@ -19,8 +19,7 @@ namespace CamoSupport
 		{
 			get
 			{
-				VideoResolution swapchainResolution = _SwapchainResolution;
-				return swapchainResolution;
+				return _SwapchainResolution;
 			}
 		}
 

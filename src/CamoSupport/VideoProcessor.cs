@@ -222,22 +222,21 @@ namespace CamoSupport
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing)
         {
-            bool flag = disposing;
-            if (flag)
+            if (disposing)
             {
                 try
                 {
-                    ((IDisposable)OutputSample).Dispose();
+                    OutputSample.Dispose();
                 }
                 finally
                 {
                     try
                     {
-                        ((IDisposable)DeviceManager).Dispose();
+                        DeviceManager.Dispose();
                     }
                     finally
                     {
-                        ((IDisposable)Decoder).Dispose();
+                        Decoder.Dispose();
                     }
                 }
             }
@@ -273,8 +272,7 @@ namespace CamoSupport
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            bool flag = disposing;
-            if (flag)
+            if (disposing)
             {
                 Destroy();
             }
@@ -330,15 +328,13 @@ namespace CamoSupport
         private void UpdateSampleRate()
         {
             int inputSampleRate = InputSampleRate;
-            bool flag = inputSampleRate > 48000;
-            if (flag)
+            if (inputSampleRate > 48000)
             {
                 EncodingSampleRate = 48000;
             }
             else
             {
-                bool flag2 = inputSampleRate < 44100;
-                if (flag2)
+                if (inputSampleRate < 44100)
                 {
                     EncodingSampleRate = 44100;
                 }

@@ -221,10 +221,9 @@ namespace CamoSupport.UVC
             {
                 if (!HasStarted)
                 {
-                    string source = "Media Foundation not available.";
                     // A failed status is passed to check_mf_result with this message; HasStarted
                     // is set only after the call returns, so a later call will try again.
-                    Module1.check_mf_result(Module1.MFStartup(0x00020070u, 0u), source);
+                    Module1.check_mf_result(Module1.MFStartup(0x00020070u, 0u), "Media Foundation not available.");
                     HasStarted = true;
                 }
             }
